@@ -22,7 +22,7 @@ namespace QuantumVault
         private const string Page = "https://quantumfile.invalid/index.html";
         private const string RuntimePage = "https://developer.microsoft.com/microsoft-edge/webview2/";
         private const string Product = "量子文件加密";
-        private readonly Business api = new Business("https://203.0.113.10/production/");
+        private readonly Business api = new Business(Environment.GetEnvironmentVariable("QUANTUMVAULT_BACKEND") ?? "https://203.0.113.10/production/");
         private readonly WebView2 view = new WebView2 { Dock = DockStyle.Fill };
         private readonly string root = AppDomain.CurrentDomain.BaseDirectory;
         private readonly string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuantumVault");
