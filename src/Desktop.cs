@@ -117,7 +117,8 @@ namespace QuantumVault
             e.Cancel = true; closing = true; Enabled = false;
             try { await Task.Run(() => api.Logout()); }
             catch (IOException) { }
-            finally { Close(); }
+            // Mono ignores Close on a disabled form, so the form is enabled again just before it.
+            finally { Enabled = true; Close(); }
         }
         private async void OnRequest(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
