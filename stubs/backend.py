@@ -133,7 +133,7 @@ def certificate():
     ca, key, cert = (os.path.join(state, n) for n in ('ca.pem', 'key.pem', 'cert.pem'))
     if not os.path.exists(cert):
         run = lambda *a: subprocess.run(['openssl', *a], check=True, capture_output=True)
-        run('req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-subj', '/CN=QuantumVault test CA', '-keyout', ca + '.key', '-out', ca)
+        run('req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '3650', '-subj', '/CN=QuantumVault test CA ' + secrets.token_hex(4), '-keyout', ca + '.key', '-out', ca)
         run('req', '-newkey', 'rsa:2048', '-nodes', '-subj', '/CN=localhost', '-keyout', key, '-out', cert + '.csr')
         with open(cert + '.ext', 'w') as f: f.write('subjectAltName=DNS:localhost\nbasicConstraints=CA:FALSE\nextendedKeyUsage=serverAuth\n')
         run('x509', '-req', '-in', cert + '.csr', '-CA', ca, '-CAkey', ca + '.key', '-CAcreateserial', '-days', '3650', '-extfile', cert + '.ext', '-out', cert)
