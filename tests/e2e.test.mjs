@@ -227,7 +227,7 @@ test('closing the window signs out', async () => {
   assert.equal(logouts(), before + 1);
 });
 
-test('rules: busy, unknown action, a file removed after it was picked', async () => {
+test('rules: busy, unknown action, a file removed or changed after it was picked', async () => {
   const app = await start();
   await signUp(app);
   const pick = raw(app, { id: '901', action: 'pick' });
@@ -238,10 +238,13 @@ test('rules: busy, unknown action, a file removed after it was picked', async ()
   assert.equal((await pick).ok, true);
   const unknown = await raw(app, { id: '903', action: 'format' });
   assert.deepEqual([unknown.ok, unknown.error], [false, '无法识别的操作。']);
-  const name = `removed-${Date.now()}.txt`;
-  await drop(app, name, 'soon gone');
-  const drops = join(tmpdir(), 'QuantumVault-drops');
-  const folder = readdirSync(drops).find(d => existsSync(join(drops, d, name)));
-  rmSync(join(drops, folder, name));
+  const drops = join(tmpdir(), 'QuantumVault-drops'), dropped = name => join(drops, readdirSync(drops).find(d => existsSync(join(drops, d, name))), name);
+  const removed = `removed-${Date.now()}.txt`, changed = `changed-${Date.now()}.txt`;
+  await drop(app, removed, 'soon gone');
+  rmSync(dropped(removed));
   await click(app, '加密', '文件已移动或删除，请重新选择。');
+  // A plain file that now starts like a package no longer fits encrypt.
+  await drop(app, changed, 'plain');
+  writeFileSync(dropped(changed), Buffer.from([81, 66, 79, 88, 1]));
+  await click(app, '加密', '文件类型已变化，请重新选择。');
 });
