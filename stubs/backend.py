@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the business backend that Business (src/ServiceError.cs) posts to: accounts, codes,
+"""Stand-in for the business backend that Business (src/Business.cs) posts to: accounts, codes,
 sessions, activation, packages and audit records, kept in memory. HTTPS on loopback only, with a
 certificate for localhost signed by a CA made on first start and added to Mono's trust (cert-sync).
 Codes are written to MAILBOX/<email>.<purpose> and printed.
