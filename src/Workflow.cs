@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 
@@ -49,7 +50,7 @@ namespace QuantumVault
                 stream.Flush(true);
                 // sha256 covers the sealed package bytes, the same digest decrypt later sends with
                 // authorize.
-                var fields = new System.Collections.Generic.Dictionary<string, string> {
+                var fields = new Dictionary<string, string> {
                     { "fileId", fileId },
                     { "recipientId", user },
                     { "sha256", Storage.Digest(stream) }
