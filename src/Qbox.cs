@@ -12,7 +12,7 @@ namespace QuantumVault
     /// </summary>
     internal static class Qbox
     {
-        private static readonly byte[] Magic = { 81, 66, 79, 88, 1 };
+        internal static readonly byte[] Magic = { 81, 66, 79, 88, 1 };
         /// <summary>
         /// Throws on invalid UTF-8 instead of substituting characters, so a malformed name fails.
         /// </summary>

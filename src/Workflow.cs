@@ -10,9 +10,9 @@ namespace QuantumVault
         private readonly Business api;
         private readonly string appDir;
 
-        internal Workflow(Business a, string directory)
+        internal Workflow(Business business, string directory)
         {
-            api = a;
+            api = business;
             appDir = directory;
         }
 
@@ -25,7 +25,7 @@ namespace QuantumVault
             if (string.Equals(Path.GetExtension(path), ".qbox", StringComparison.OrdinalIgnoreCase)) return true;
             using (FileStream stream = File.OpenRead(path))
             {
-                foreach (byte value in new byte[] { 81, 66, 79, 88, 1 })
+                foreach (byte value in Qbox.Magic)
                     if (stream.ReadByte() != value) return false;
                 return true;
             }
