@@ -65,7 +65,7 @@ namespace QuantumVault
         private static byte[] Frame(byte[] data)
         {
             int length = data.Length;
-            return Join(new[] { new byte[] { (byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length }, data });
+            return Join(new byte[] { (byte)(length >> 24), (byte)(length >> 16), (byte)(length >> 8), (byte)length }, data);
         }
 
         private static byte[] ReadFrame(Stream input, int maximum)
@@ -102,7 +102,7 @@ namespace QuantumVault
             string hex = Guid.ParseExact(id, "D").ToString("N");
             byte[] raw = new byte[16];
             for (int i = 0; i < raw.Length; i++) raw[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            return Join(new[] { Magic, raw, new byte[] { (byte)keyId.Length }, Encoding.ASCII.GetBytes(keyId) });
+            return Join(Magic, raw, new byte[] { (byte)keyId.Length }, Encoding.ASCII.GetBytes(keyId));
         }
 
         /// <summary>
@@ -124,17 +124,17 @@ namespace QuantumVault
         /// </summary>
         private static byte[] Protected(RandomNumberGenerator rng, Func<byte[], byte[]> encrypt, byte[] data, int size)
         {
-            byte[] location = new byte[16 + size], nonce = new byte[16];
+            byte[] plain = new byte[16 + size], nonce = new byte[16];
             rng.GetBytes(nonce);
-            Buffer.BlockCopy(nonce, 0, location, 0, 16);
-            Buffer.BlockCopy(data, 0, location, 16, size);
+            Buffer.BlockCopy(nonce, 0, plain, 0, 16);
+            Buffer.BlockCopy(data, 0, plain, 16, size);
             try
             {
-                byte[] ciphertext = encrypt(location);
+                byte[] ciphertext = encrypt(plain);
                 if (ciphertext == null || ciphertext.Length < 16 || ciphertext.Length > size + 32 || ciphertext.Length % 16 != 0) throw Invalid();
                 return ciphertext;
             }
-            finally { Array.Clear(location, 0, location.Length); }
+            finally { Array.Clear(plain, 0, plain.Length); }
         }
 
         /// <summary>
@@ -143,8 +143,8 @@ namespace QuantumVault
         /// </summary>
         private static byte[] Emit(Stream dst, HMAC mac, byte[] previous, byte kind, byte[] ciphertext)
         {
-            byte[] record = ciphertext == null ? new[] { kind } : Join(new[] { new[] { kind }, Frame(ciphertext) });
-            byte[] tag = mac.ComputeHash(Join(new[] { previous, record })); // tag = HMAC-SHA256(previous-tag || record), key=key
+            byte[] record = ciphertext == null ? new[] { kind } : Join(new[] { kind }, Frame(ciphertext));
+            byte[] tag = mac.ComputeHash(Join(previous, record)); // tag = HMAC-SHA256(previous-tag || record), key=key
             Write(dst, record); Write(dst, tag);
             return tag;
         }
@@ -164,7 +164,7 @@ namespace QuantumVault
                 rng.GetBytes(key);
                 try
                 {
-                    byte[] head = Join(new[] { Head(fileId, keyId), Frame(Protected(rng, encrypt, key, key.Length)) });
+                    byte[] head = Join(Head(fileId, keyId), Frame(Protected(rng, encrypt, key, key.Length)));
                     Write(dst, head);
                     using (HMACSHA256 mac = new HMACSHA256(key))
                     {
@@ -199,7 +199,7 @@ namespace QuantumVault
                 {
                     // Header bytes are rebuilt from the parsed values, which rechecks them and
                     // reproduces Seal's chain start.
-                    byte[] previous = mac.ComputeHash(Join(new[] { Head(head[0], head[1]), Frame(protectedKey) }));
+                    byte[] previous = mac.ComputeHash(Join(Head(head[0], head[1]), Frame(protectedKey)));
                     string name = null;
                     for (;;)
                     {
@@ -207,8 +207,8 @@ namespace QuantumVault
                         // fails.
                         int kind = src.ReadByte(); if (name == null ? kind != 'N' : (kind != 'E' && kind != 'D')) throw Invalid();
                         byte[] ciphertext = kind == 'E' ? null : ReadFrame(src, kind == 'N' ? 288 : 32800);
-                        byte[] record = ciphertext == null ? new[] { (byte)kind } : Join(new[] { new[] { (byte)kind }, Frame(ciphertext) });
-                        previous = mac.ComputeHash(Join(new[] { previous, record }));
+                        byte[] record = ciphertext == null ? new[] { (byte)kind } : Join(new[] { (byte)kind }, Frame(ciphertext));
+                        previous = mac.ComputeHash(Join(previous, record));
                         // The tag is checked before the ciphertext goes to decrypt.
                         if (!Equal(previous, Take(src, 32))) throw Invalid();
                         // Any byte after E means appended data.
