@@ -146,8 +146,8 @@ namespace QuantumVault
                     {
                         // A drop must carry exactly one CoreWebView2File. The path comes from that
                         // host-side object, not from the page's JSON.
-                        IReadOnlyList<object> files = e.AdditionalObjects;
-                        if (files.Count == 1 && files[0] is CoreWebView2File) drop = ((CoreWebView2File)files[0]).Path;
+                        IReadOnlyList<object> objects = e.AdditionalObjects;
+                        if (objects.Count == 1 && objects[0] is CoreWebView2File file) drop = file.Path;
                         if (drop == null) throw new IOException("未能读取拖入文件，请使用“选择文件”。");
                     }
                     object data = await Dispatch(request, drop);
@@ -313,7 +313,7 @@ namespace QuantumVault
             // These defaults describe a successful local check, and the catch overwrites them.
             // ready always comes from the backend's answer to the report.
             string state = "joined", detail = "windows_joined", message = ""; bool retry = false;
-            try { using (Qss qss = new Qss(root, api.Account, api.Sdk)) { string unit; if (qss.Create(api.Account, out unit).Invoke(new byte[] { 81, 75, 68 }).Length == 0) throw new InvalidDataException("未收到本机加密检测结果。"); } }
+            try { using (Qss qss = new Qss(root, api.Account, api.Sdk)) { string keyId; if (qss.Create(api.Account, out keyId)(new byte[] { 81, 75, 68 }).Length == 0) throw new InvalidDataException("未收到本机加密检测结果。"); } }
             catch (Exception error)
             {
                 Qss.StatusError status = error as Qss.StatusError;
